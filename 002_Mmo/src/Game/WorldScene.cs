@@ -1,0 +1,28 @@
+using System;
+using Mmo.Native;
+using Object = UnityEngine.Object;
+using Unity.Entities;
+using Unity.Mathematics;
+using Unity.Transforms;
+using UnityEngine;
+using UnityEngine.InputSystem;
+using UnityEngine.Rendering;
+using UnityEngine.SceneManagement;
+
+namespace Mmo.Game
+{
+    /// <summary>
+    /// Screens the character flow moves through, from login to being in the world or reconnecting.
+    /// </summary>
+    internal enum CharacterScreen { Login, Characters, Create, ConfirmDelete, Connecting, World, Reconnecting }
+
+    /// <summary>
+    /// Links an entity to its identifier in the native game core.
+    /// </summary>
+    public struct NetCharacter : IComponentData { public uint EntityId; }
+
+    /// <summary>
+    /// Holds the zone a portal leads to.
+    /// </summary>
+    public struct WorldPortal : IComponentData { public int To; }
+}
