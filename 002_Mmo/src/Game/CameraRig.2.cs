@@ -10,7 +10,7 @@ namespace Mmo.Game
     /// Orbits a third-person camera around the local player, or around a fixed point when the
     /// player's position is not known.
     /// </summary>
-    public sealed class CameraRig : MonoBehaviour
+    public sealed partial class CameraRig : MonoBehaviour
     {
         /// <summary>
         /// Fallback look-at point used when no local position is available.

@@ -158,7 +158,7 @@ public class ClientSyncSystem : SystemBase
         float yaw = directed ? Coordinates.ZoneYaw(direction) : 0f;
         // Zero is sent as the target for kinds that do not aim at an entity, and also when nothing
         // is selected.
-        uint target = kind is AbilityKind.Melee or AbilityKind.Bolt or AbilityKind.Heal ? Target ?? 0 : 0;
+        uint target = kind is AbilityKind.Melee or AbilityKind.Targeted or AbilityKind.Heal ? Target ?? 0 : 0;
         CastResult result = session.Cast(ability, target, yaw);
         // Facing follows only successful directed casts, so a rejected cast does not turn the
         // character.
@@ -455,7 +455,7 @@ public class ClientSyncSystem : SystemBase
                 remotes.Add(source.entity_id, entity);
             }
             EntityManager.SetComponentData(entity, Pose(source));
-            if (source.kind == (byte)EntityKind.Projectile)
+            if (source.kind == (byte)EntityKind.Orb)
             {
                 SetLook(entity, OrbMaterial, OrbMesh);
                 continue;
@@ -465,10 +465,10 @@ public class ClientSyncSystem : SystemBase
                 ? DeadMaterial
                 : source.entity_id == Target
                 ? TargetMaterial
-                : source.kind == (byte)EntityKind.Creature
+                : source.kind == (byte)EntityKind.Npc
                 ? NpcMaterial
                 : RemoteMaterial;
-            SetLook(entity, material, source.kind == (byte)EntityKind.Creature ? NpcMesh : CharacterMesh);
+            SetLook(entity, material, source.kind == (byte)EntityKind.Npc ? NpcMesh : CharacterMesh);
         }
         // The selection is dropped as soon as the target leaves the visible set.
         if (Target is { } selected && !visible.Contains(selected))
@@ -517,9 +517,9 @@ public class ClientSyncSystem : SystemBase
     {
         float3 position = Coordinates.ToWorld(entity.x, entity.y);
         // Projectiles are lifted so they fly above ground level instead of along it.
-        if (entity.kind == (byte)EntityKind.Projectile)
+        if (entity.kind == (byte)EntityKind.Orb)
             position.y += OrbHeight;
-        float scale = entity.kind == (byte)EntityKind.Creature ? CreatureScale(entity.content) : 1f;
+        float scale = entity.kind == (byte)EntityKind.Npc ? CreatureScale(entity.content) : 1f;
         return LocalTransform.FromPositionRotationScale(position,
             Coordinates.ToRotation(entity.yaw_radians), scale);
     }

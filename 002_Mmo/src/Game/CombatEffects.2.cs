@@ -16,7 +16,7 @@ namespace Mmo.Game
     /// telegraphs are pooled: a hidden or expired one is reused before a new one is created, so
     /// nothing is destroyed until this component is.
     /// </summary>
-    public sealed class CombatEffects : MonoBehaviour
+    public sealed partial class CombatEffects : MonoBehaviour
     {
         /// <summary>
         /// A beam counts as free for reuse as soon as this many unscaled seconds have passed since
@@ -146,7 +146,7 @@ namespace Mmo.Game
                 Vector3 target = Vector3.zero;
                 bool hasTarget = effect.TargetId is { } targetId &&
                     TryGetPosition(targetId, out target);
-                if (sync.Abilities[(int)effect.Ability].Kind == AbilityKind.Single ||
+                if (sync.Abilities[(int)effect.Ability].Kind == AbilityKind.Targeted ||
                     sync.Abilities[(int)effect.Ability].Kind == AbilityKind.Melee)
                 {
                     if (hasTarget)

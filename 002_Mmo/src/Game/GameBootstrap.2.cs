@@ -14,7 +14,7 @@ namespace Mmo.Game
 {
     [RequireComponent(typeof(CombatEffects), typeof(UIDocument))]
     [RequireComponent(typeof(WorldScenery))]
-    public sealed class GameBootstrap : MonoBehaviour
+    public sealed partial class GameBootstrap : MonoBehaviour
     {
         private const string ServerKey = "mmo.server";
         private const string UsernameKey = "mmo.username";

@@ -25,4 +25,14 @@ namespace Mmo.Game
     /// Holds the zone a portal leads to.
     /// </summary>
     public struct WorldPortal : IComponentData { public int To; }
+
+    /// <summary>
+    /// Marks the entity of the local player.
+    /// </summary>
+    public struct LocalPlayer : IComponentData { }
+
+    /// <summary>
+    /// Marks a drawn static obstacle.
+    /// </summary>
+    public struct WorldObstacle : IComponentData { }
 }

@@ -9,7 +9,7 @@ using UnityEngine.Rendering;
 namespace Mmo.Game
 {
     /// <summary>Seeded scenery and portal gateways, drawn in distance- and frustum-culled batches.</summary>
-    public sealed class WorldScenery : MonoBehaviour
+    public sealed partial class WorldScenery : MonoBehaviour
     {
         private static readonly string[] Names =
         {

@@ -2,10 +2,7 @@ using UnityEngine;
 
 namespace Mmo.Game
 {
-    /// <summary>
-    /// Holds no fields, so nothing on it appears in the Inspector or is serialized.
-    /// </summary>
-    public class WorldScenery : MonoBehaviour
+    public partial class WorldScenery : MonoBehaviour
     {
     }
 }

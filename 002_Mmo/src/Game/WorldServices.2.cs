@@ -26,6 +26,21 @@ namespace Mmo.Game
 
         internal static float Range => NativeMethods.mmo_world_service_range();
 
+        /// <summary>Reads the service records of a zone.</summary>
+        internal static unsafe MmoService[] Read(int zone)
+        {
+            MmoService[] records = new MmoService[8];
+            nuint total;
+            while (true)
+            {
+                fixed (MmoService* buffer = records) total = NativeMethods.mmo_world_services(zone, buffer, (nuint)records.Length);
+                if (total <= (nuint)records.Length) break;
+                records = new MmoService[(int)total * 2];
+            }
+            Array.Resize(ref records, (int)total);
+            return records;
+        }
+
         /// <summary>
         /// Must run before the first Update does anything, since Update returns early while sync is
         /// null.

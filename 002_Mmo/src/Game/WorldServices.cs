@@ -2,10 +2,7 @@ using UnityEngine;
 
 namespace Mmo.Game
 {
-    /// <summary>
-    /// Declares no members, so anything looking up this component gets an empty MonoBehaviour.
-    /// </summary>
-    public class WorldServices : MonoBehaviour
+    internal sealed partial class WorldServices : MonoBehaviour
     {
     }
 }

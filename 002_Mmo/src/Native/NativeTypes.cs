@@ -4,7 +4,7 @@ namespace Mmo.Native
 {
     public enum Ability { Bolt, Orb, Lance, Strike }
 
-    public enum AbilityKind : byte { Targeted, Projectile, Line, Melee, Heal, Shield, Burst }
+    public enum AbilityKind : byte { Targeted, Projectile, Line, Melee, Heal, Shield, Burst, Cone, Dash, Shout, FireField, Whirlwind }
 
     /// <summary>
     /// Values are fixed to match the native core's codes, so none may be renumbered; 7 is not used
@@ -34,6 +34,30 @@ namespace Mmo.Native
 
     public enum EntityKind : byte { Player, Orb, Npc }
 
+    public enum TradeEnd { None, Done, Cancelled, Failed }
+
+    public enum SocialAction { Invite, Accept, Decline, Kick, Leave, Friend, Unfriend, Ignore, Unignore }
+
+    public enum SocialRefusal
+    {
+        NotOnline, NoSuchName, Yourself, AlreadyInParty, PartyFull, NotLeader, NotInParty, NoInvite, Declined,
+        ListFull, TooFast,
+    }
+
+    /// <summary>The native client handle; only ever used through a pointer.</summary>
+    internal struct MmoClient { }
+
+    internal struct RemoteEntity
+    {
+        public uint entity_id;
+        public byte kind;
+        public byte content;
+        public float x;
+        public float y;
+        public ushort health;
+        public float yaw_radians;
+    }
+
     /// <summary>
     /// Layouts of these records must match the native core field for field, so changing the order
     /// or type of any field breaks interop.
@@ -51,8 +75,16 @@ namespace Mmo.Native
         public float warn_seconds;
     }
 
+    /// <summary>A 128-bit id: the high and the low 64 bits.</summary>
+    internal struct MmoUuid
+    {
+        public ulong msb;
+        public ulong lsb;
+    }
+
     internal struct MmoBounty
     {
+        public MmoUuid id;
         public uint tier;
         public int goal;
         public int target;
