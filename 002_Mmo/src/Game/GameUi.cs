@@ -39,7 +39,7 @@ namespace Mmo.Game
         private readonly UIDocument document;
         // Panels the pointer can be over; ContainsPointer walks up from a picked element to one.
         private readonly List<VisualElement> boxes = new List<VisualElement>();
-        private readonly VisualElement top, screens, modals;
+        private readonly VisualElement top, screens;
         private readonly Label message;
 
         private readonly VisualElement login;
@@ -106,7 +106,7 @@ namespace Mmo.Game
             ClientSettings.Apply(document.panelSettings);
             top = Add(document.rootVisualElement, new VisualElement { name = "game-ui" });
             screens = Add(top, new VisualElement { name = "screens" });
-            modals = Add(top, new VisualElement { name = "modals" });
+            VisualElement modals = Add(top, new VisualElement { name = "modals" });
             message = AddLabel(screens);
 
             login = AddBox(screens, "login");
