@@ -92,7 +92,8 @@ public static class Console
                 return 1;
             }
             case "mouse-click": return MouseButton(rest).Hold(1);
-            case "mouse-hold": { var (name, frames) = NameAndCount(rest); return MouseButton(name).Hold(frames); }
+            // The button stays down while the next commands run, so `mouse X Y` can drag with it.
+            case "mouse-hold": { var (name, frames) = NameAndCount(rest); MouseButton(name).Hold(frames); return 1; }
             case "scroll": Mouse.current.pendingScroll = new Vector2(0, Number(rest)); return 1;
             case "click": Click(rest); return 1;
             case "type": Type(rest); return 1;

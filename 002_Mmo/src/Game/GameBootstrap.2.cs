@@ -458,7 +458,7 @@ namespace Mmo.Game
                     // ability's level. A locked ability skips the aim step so the cast goes
                     // through and the Locked message is shown instead of silently doing nothing.
                     bool needsAim = !(Sync.Session.TryGetCharacter(out MmoCharacter character) && character.level < info.Level)
-                        && (info.Kind == AbilityKind.Line || info.Kind == AbilityKind.Cone || info.Kind == AbilityKind.Dash);
+                        && (info.Kind == AbilityKind.Projectile || info.Kind == AbilityKind.Line || info.Kind == AbilityKind.Cone || info.Kind == AbilityKind.Dash);
                     // A press with no usable aim point (no camera, no mouse, no local position, or
                     // cursor on the player) is dropped without a cast or a message.
                     if (needsAim && !TryGetAim(out aim))
