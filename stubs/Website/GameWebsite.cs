@@ -58,8 +58,10 @@ namespace Mmo.Website
             link = new TcpListener(IPAddress.Loopback, 0);
             link.Start();
             LinkPort = ((IPEndPoint)link.LocalEndpoint).Port;
-            _ = ServeHttp();
-            _ = ServeLink();
+            // On the pool, so the loops do not resume on the caller's synchronization context (in
+            // tests, the test runner's or the engine's frame queue).
+            _ = Task.Run(ServeHttp);
+            _ = Task.Run(ServeLink);
         }
 
         // Closes the account's open link(s); true if there was one.
