@@ -117,7 +117,6 @@ public class Awaitable<T> : Awaitable
 public class AsyncOperation : YieldInstruction
 {
     readonly Awaitable done = new();
-    public bool isDone => done.IsCompleted;
     internal void Complete() => done.Complete(null);
     public Awaitable.Awaiter GetAwaiter() => done.GetAwaiter();
 }

@@ -19,7 +19,6 @@ public static class Time
     public static float realtimeSinceStartup => (float)(clock.Elapsed.TotalSeconds + offset);
     public static float unscaledTime { get; private set; }
     public static float unscaledDeltaTime { get; private set; }
-    public static float deltaTime => unscaledDeltaTime;
     public static int frameCount { get; private set; }
 
     internal static void BeginFrame()

@@ -11,7 +11,6 @@ namespace UnityEngine.InputSystem.Controls
         bool down, wasDown, release;
         public bool isPressed => down;
         public bool wasPressedThisFrame => down && !wasDown;
-        public bool wasReleasedThisFrame => !down && wasDown;
 
         // A new press of a key that is still down is released for one frame first; returns the
         // frames the press takes.

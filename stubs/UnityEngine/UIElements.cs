@@ -52,15 +52,12 @@ sealed class Panel : IPanel
 public class VisualElement
 {
     readonly List<VisualElement> children = new();
-    readonly HashSet<string> classes = new();
     internal IPanel ownPanel;
     bool enabled = true;
 
     public string name { get; set; }
     public IStyle style { get; } = new InlineStyle();
     public VisualElement parent { get; private set; }
-    public object userData { get; set; }
-    public int childCount => children.Count;
     public VisualElement this[int index] => children[index];
     public IEnumerable<VisualElement> Children() => children;
 
@@ -96,9 +93,7 @@ public class VisualElement
 
     public VisualElement Q(string name) => Q<VisualElement>(name);
 
-    public void AddToClassList(string className) => classes.Add(className);
     public void SetEnabled(bool value) => enabled = value;
-    public bool enabledSelf => enabled;
     public bool enabledInHierarchy => enabled && (parent == null || parent.enabledInHierarchy);
 
     public IPanel panel => parent != null ? parent.panel : ownPanel;
