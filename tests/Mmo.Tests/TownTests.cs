@@ -94,6 +94,7 @@ namespace Mmo.Tests
             game.Do("click Equip#3"); // the Swift Charm
             game.Until(() => game.Screen.Contains("Trinket: Swift Charm"));
             Assert.Contains("−10% cooldowns · worn", game.Screen);
+            Assert.Contains("Health 200 / 210", game.Screen);
             game.Session.TryGetCharacter(out MmoCharacter worn);
             Assert.Equal(10u, worn.cooldown_percent);
             game.Do("click Unequip");

@@ -87,6 +87,9 @@ namespace Mmo.Tests
             Assert.True(economy.OfferPending);
             economy.Refresh(game.Session, 0);
             Assert.False(economy.OfferPending);
+            economy.SelectOffer(1, 0); // the same amount again: nothing to send, the box closes
+            economy.SubmitAmount(0);
+            Assert.False(economy.EditingAmount);
             economy.Accept(0, economy.Trade.revision - 1, 2);
             Assert.Equal("The offer changed. Review it before accepting.", economy.Message(0));
             Assert.False(economy.PendingAccept);

@@ -179,7 +179,7 @@ internal sealed class EconomyPanel {
             draft[draftCount++] = Item;
         }
         // When the draft equals the current offer, no request is sent and the call still succeeds.
-        if (MatchesDraft()) return true;
+        if (MatchesDraft()) { selectedItem = 0; return true; }
         if (!session.OfferTrade(new ReadOnlySpan<MmoItem>(draft, 0, draftCount))) return false;
         OfferPending = true;
         requestUntil = now + RequestSeconds;

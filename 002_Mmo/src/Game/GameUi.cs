@@ -388,7 +388,7 @@ namespace Mmo.Game
         private void TickWorld(float now)
         {
             zoneLabel.text = sync.ZoneName ?? "";
-            healthLabel.text = $"Health {sync.LocalHealth} / {sync.MaxHealth}";
+            healthLabel.text = $"Health {sync.LocalHealth} / {(sync.Session?.TryGetCharacter(out MmoCharacter character) == true ? character.max_health : sync.MaxHealth)}";
             fpsLabel.text = $"FPS {bootstrap.FramesPerSecond:0}";
             SetText(castLabel, bootstrap.CastMessage);
             string target = null;
