@@ -8,7 +8,6 @@ using Mmo.Game;
 using Mmo.Host;
 using Mmo.Native;
 using Mmo.Website;
-using UnityEngine;
 using UnityEngine.StandIn;
 using Xunit;
 

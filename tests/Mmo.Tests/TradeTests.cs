@@ -1,5 +1,4 @@
 using Mmo.Game;
-using Mmo.Native;
 using UnityEngine.StandIn;
 using Xunit;
 

@@ -1,4 +1,3 @@
-using Mmo.Net;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using Unity.Entities;

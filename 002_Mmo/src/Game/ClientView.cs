@@ -47,7 +47,7 @@ namespace Mmo.Game
             Ability = (Ability)cast.ability;
             CasterId = cast.caster;
             // A target of 0 means no target and becomes null.
-            TargetId = cast.target == 0 ? null : (uint?)cast.target;
+            TargetId = cast.target == 0 ? null : cast.target;
             ZoneYaw = cast.yaw_radians;
         }
     }

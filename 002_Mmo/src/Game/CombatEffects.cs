@@ -4,10 +4,8 @@ using UnityEngine.Rendering;
 using Mmo.Native;
 using Unity.Mathematics;
 using Unity.Entities;
-using static Mmo.Game.Coordinates;
 using float2 = Unity.Mathematics.float2;
 using float3 = Unity.Mathematics.float3;
-using quaternion = Unity.Mathematics.quaternion;
 
 namespace Mmo.Game
 {

@@ -1,6 +1,5 @@
 using System;
 using Mmo.Native;
-using Unity.Entities;
 using Unity.Mathematics;
 
 namespace Mmo.Game {

@@ -4,7 +4,6 @@ using Mmo.Native;
 using Mmo.Net;
 using Unity.Mathematics;
 using Unity.Entities;
-using Unity.Rendering;
 using UnityEngine;
 using UnityEngine.InputSystem;
 using UnityEngine.InputSystem.Controls;

@@ -1,13 +1,4 @@
-using System;
-using Mmo.Native;
-using Object = UnityEngine.Object;
 using Unity.Entities;
-using Unity.Mathematics;
-using Unity.Transforms;
-using UnityEngine;
-using UnityEngine.InputSystem;
-using UnityEngine.Rendering;
-using UnityEngine.SceneManagement;
 
 namespace Mmo.Game
 {

@@ -1,8 +1,6 @@
-using System;
 using System.Collections.Generic;
 using Mmo.Native;
 using Unity.Entities;
-using Unity.Mathematics;
 using UnityEngine;
 using UnityEngine.Rendering;
 

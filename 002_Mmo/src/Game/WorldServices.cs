@@ -1,10 +1,6 @@
 using System;
 using Mmo.Native;
-using Object = UnityEngine.Object;
-using UnityEngine.InputSystem;
 using UnityEngine;
-using UnityEngine.SceneManagement;
-using UnityEngine.UIElements;
 
 namespace Mmo.Game
 {
