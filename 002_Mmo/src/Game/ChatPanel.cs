@@ -127,7 +127,7 @@ namespace Mmo.Game
                 {
                     LatestSystem = message.Text;
                 }
-                string prefix = message.Channel switch
+                string line = message.Channel switch
                 {
                     ChatChannel.Zone => $"[Zone] {message.From}: {message.Text}",
                     ChatChannel.Party => $"[Party] {message.From}: {message.Text}",
@@ -145,7 +145,7 @@ namespace Mmo.Game
                     ChatChannel.Whisper => new Color(1f, 0.65f, 0.9f),
                     _ => Color.white,
                 };
-                AddLine(prefix, colour);
+                AddLine(line, colour);
             }
             // Social refusals are read after chat, so within one frame they appear below that
             // frame's chat lines.

@@ -311,12 +311,12 @@ public class ClientSyncSystem : SystemBase
         obstacles.Clear();
     }
 
-    public void Connect(LoginBundle token)
+    public void Connect(LoginBundle login)
     {
         // Disposes any previous session and its entities before a new connection replaces it.
         Close(ConnectionState.Offline);
         Error = null;
-        session = NativeSession.Connect(token)
+        session = NativeSession.Connect(login)
             ?? throw new ArgumentException("Invalid connect token or game data bundle.");
         State = ConnectionState.Connecting;
     }
@@ -405,10 +405,10 @@ public class ClientSyncSystem : SystemBase
         if (math.lengthsq(screen) == 0)
             return float2.zero;
         Camera camera = Camera.main;
-        float camera_yaw = camera != null ? math.radians(camera.transform.eulerAngles.y) : 0;
+        float cameraYaw = camera != null ? math.radians(camera.transform.eulerAngles.y) : 0;
         // With camera yaw 0, forward is (0,1) and right is (1,0). Diagonals are normalised to unit
         // length below.
-        float2 forward = new float2(math.sin(camera_yaw), math.cos(camera_yaw));
+        float2 forward = new float2(math.sin(cameraYaw), math.cos(cameraYaw));
         float2 right = new float2(forward.y, -forward.x);
         return math.normalize(screen.x * right + screen.y * forward);
     }
