@@ -19,10 +19,10 @@ public class ClientSyncSystem : SystemBase
     // Creatures render at a larger scale than characters.
     public const float NpcScale = 1.3f;
     /// <summary>
-    /// Asks the session for the maximum health of kind 0 and content 0. Returns 0 while
+    /// Asks the session for the maximum health of a player (content 0). Returns 0 while
     /// disconnected.
     /// </summary>
-    public ushort MaxHealth => session?.MaxHealth(0, 0) ?? 0;
+    public ushort MaxHealth => session?.MaxHealth((byte)EntityKind.Player, 0) ?? 0;
     // Cast ranges come from the content bundle, never hard-coded in the client.
     public float BoltRange => AbilityRange("bolt");
     public float LanceRange => AbilityRange("lance");
@@ -434,8 +434,7 @@ public class ClientSyncSystem : SystemBase
             hasFacing = true;
         }
         EntityManager.SetComponentData(localEntity, Pose(local));
-        SetLook(localEntity, local.health > 0 ? ClientSyncSystem.LocalMaterial : ClientSyncSystem.DeadMaterial,
-                0);
+        SetLook(localEntity, local.health > 0 ? LocalMaterial : DeadMaterial, CharacterMesh);
     }
 
     void SyncRemotes()

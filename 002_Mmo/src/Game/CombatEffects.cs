@@ -144,8 +144,8 @@ namespace Mmo.Game
                 Vector3 target = Vector3.zero;
                 bool hasTarget = effect.TargetId is { } targetId &&
                     TryGetPosition(targetId, out target);
-                if (sync.Abilities[(int)effect.Ability].Kind == AbilityKind.Targeted ||
-                    sync.Abilities[(int)effect.Ability].Kind == AbilityKind.Melee)
+                if (ability.Kind == AbilityKind.Targeted ||
+                    ability.Kind == AbilityKind.Melee)
                 {
                     if (hasTarget)
                         ShowBeam(caster, target,
@@ -160,7 +160,7 @@ namespace Mmo.Game
                     ability.Kind == AbilityKind.Shield)
                 {
                     if (hasTarget)
-                        ShowRing(target, effect.TargetId!.Value, 1.4f, ability.Kind);
+                        ShowRing(target, effect.TargetId.Value, 1.4f, ability.Kind);
                     continue;
                 }
                 if (ability.Kind == AbilityKind.Burst)
@@ -188,12 +188,12 @@ namespace Mmo.Game
                         ShowRing(caster, 0, ability.Range, ability.Kind);
                     continue;
                 }
-                if (sync.Abilities[(int)effect.Ability].Kind != AbilityKind.Line) continue;
+                if (ability.Kind != AbilityKind.Line) continue;
                 // With no target the lance runs Range along ZoneYaw and is cut short by obstacles;
                 // with a target it ends on the target.
                 Vector3 end = hasTarget ? target :
                     caster + new Vector3(math.cos(effect.ZoneYaw), 0, math.sin(effect.ZoneYaw))
-                        * sync.Abilities[(int)effect.Ability].Range;
+                        * ability.Range;
                 if (!hasTarget)
                     end = LanceEnd(caster, end);
                 ShowBeam(caster, end, lanceMaterial);
@@ -270,7 +270,7 @@ namespace Mmo.Game
                 centre = followed;
             // Both offsets are relative to the BeamHeight-raised position: a shield sits 0.9 above
             // the base, other rings 0.15 above it.
-            centre.y += ring.Kind == AbilityKind.Shield ? -.3f : -1.0500001f;
+            centre.y += ring.Kind == AbilityKind.Shield ? -.3f : .15f - BeamHeight;
             // Bursts grow from zero to full radius. Other rings swell from 0.8 to 1.0 of the
             // radius at mid-age and back, e.g. 1.4 becomes 1.12, then 1.4, then 1.12.
             float radius = ring.Kind == AbilityKind.Burst ? ring.Radius * age :

@@ -140,7 +140,7 @@ namespace Mmo.Game
         {
             // Native snapshots are global to the process. Reset once on session replacement;
             // normal refresh must not discard live per-row zone-name caches every frame.
-            if (!ReferenceEquals(this.session, current))
+            if (!ReferenceEquals(session, current))
             {
                 session = current;
                 party.Clear();
@@ -151,7 +151,7 @@ namespace Mmo.Game
                 tab = 0;
                 // Maximum health is read once per session and shared by every party row's
                 // percentage.
-                MaxHealth = session?.MaxHealth(0, 0) ?? 0;
+                MaxHealth = session?.MaxHealth((byte)EntityKind.Player, 0) ?? 0;
             }
             if (session == null) return;
             // The previous invite is passed back so the native side can return the same string

@@ -144,9 +144,9 @@ namespace Mmo.Game
                 // Pillars stand 0.6 units beyond each end of the span, centred at half of their
                 // 5-unit height.
                 Prop(holder.transform, center - axis * (span / 2f + 0.6f) + Vector3.up * 2.5f,
-                    horizontal ? new Vector3(.8f, 5f, .8f) : new Vector3(.8f, 5f, .8f), stone);
+                    new Vector3(.8f, 5f, .8f), stone);
                 Prop(holder.transform, center + axis * (span / 2f + 0.6f) + Vector3.up * 2.5f,
-                    horizontal ? new Vector3(.8f, 5f, .8f) : new Vector3(.8f, 5f, .8f), stone);
+                    new Vector3(.8f, 5f, .8f), stone);
                 Prop(holder.transform, center + Vector3.up * 5.1f, horizontal ? new Vector3(span + 2f, .65f, .8f) : new Vector3(.8f, .65f, span + 2f), stone);
                 Prop(holder.transform, center + Vector3.up * 5.5f, new Vector3(.4f, .7f, .4f), glow);
             }
