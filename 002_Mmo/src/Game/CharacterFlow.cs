@@ -82,7 +82,7 @@ namespace Mmo.Game
                 {
                     return;
                 }
-                // --character NAME selects (case-insensitive) a character of that name.
+                // -mmo-character NAME selects (case-insensitive) a character of that name.
                 if (!string.IsNullOrEmpty(characterName))
                 {
                     Selected = Array.Find(account.Characters,

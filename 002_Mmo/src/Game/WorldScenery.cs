@@ -101,8 +101,8 @@ namespace Mmo.Game
                     foreach (Bounds solid in solids)
                     {
                         Bounds area = solid;
-                        // Obstacles are widened by 12 units on each side, so scenery keeps clear
-                        // of solids.
+                        // Obstacles are widened by 6 units on each side (12 in all), so scenery
+                        // keeps clear of solids.
                         area.Expand(new Vector3(12f, 20f, 12f));
                         if (area.Contains(point)) clear = false;
                     }

@@ -6,11 +6,11 @@ namespace Mmo.Game
 {
     internal sealed class WorldServices : MonoBehaviour
     {
+        ClientSyncSystem sync;
         /// <summary>
         /// Owned scenery materials are copies made in Initialize, so OnDestroy frees them; the
         /// person material is borrowed and never destroyed here.
         /// </summary>
-        ClientSyncSystem sync;
         Material wood, cloth, person;
         internal MmoService[] Services { get; private set; } = Array.Empty<MmoService>();
         GameObject scenery;

@@ -165,8 +165,8 @@ namespace Mmo.Net
                         sb.Append(sb.Length == 0 ? char.ToUpperInvariant(ch) : char.ToLowerInvariant(ch));
                 }
             }
-            // At most 16 characters are kept; the 8 in the middle are left out so the start and
-            // end both remain, e.g. 20 letters lose positions 8 to 11.
+            // At most 16 characters are kept: the first 8 and the last 8, so the start and end
+            // both remain, e.g. 20 letters lose positions 8 to 11.
             if (sb.Length > 16) sb.Remove(8, sb.Length - 16);
             while (sb.Length < 3) sb.Append('x');
             return sb.ToString();
